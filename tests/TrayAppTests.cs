@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -31,6 +32,139 @@ namespace Bulby
             tray.ContextMenuStrip.Items[1].PerformClick();
             Assert.True(ended);
             Assert.True(overlay.IsDisposed);
+        }
+
+        private static TrayApp Start(Settings settings)
+        {
+            return new TrayApp(settings);
+        }
+
+        private static OverlayForm Overlay(TrayApp app)
+        {
+            return (OverlayForm)TestEnv.Get(app, "overlay");
+        }
+
+        private static string Shown(TrayApp app)
+        {
+            Assert.True(TestEnv.Pump(() => !(bool)TestEnv.Get(app, "busy"), 120000));
+            return (string)TestEnv.Get(Overlay(app), "answerText");
+        }
+
+        // Clicks the overlay's area with this name and value, as the last drawing laid it out.
+        private static void ClickHit(OverlayForm overlay, string name, int value)
+        {
+            overlay.Redraw();
+            foreach (object hit in (IEnumerable)TestEnv.Get(overlay, "hits"))
+            {
+                if ((string)TestEnv.Get(hit, "Name") != name || (int)TestEnv.Get(hit, "Value") != value) continue;
+                RectangleF r = (RectangleF)TestEnv.Get(hit, "Rect");
+                TestEnv.Click(overlay, new Point((int)(r.X + r.Width / 2), (int)(r.Y + r.Height / 2)));
+                return;
+            }
+            throw new InvalidOperationException(name + value);
+        }
+
+        private static Settings Saved()
+        {
+            bool firstStart;
+            return Settings.Load(out firstStart);
+        }
+
+        [Fact]
+        public void MainShortcutAnswersAScreenshotOfTheScreen()
+        {
+            TrayApp app = Start(new Settings());
+            app.OnHotkey(TrayApp.MainId);
+            Assert.True((bool)TestEnv.Get(Overlay(app), "busy"));
+            Rectangle screen = Screen.PrimaryScreen.Bounds;
+            Assert.Equal("Bild mit " + screen.Width + "×" + screen.Height + " Pixeln", Shown(app));
+            app.ExitThread();
+        }
+
+        [Fact]
+        public void BlindInputSendsTheTypedTextWithItsExplanation()
+        {
+            Settings settings = new Settings();
+            settings.Depth = 1;
+            TrayApp app = Start(settings);
+            app.OnHotkey(TrayApp.InputId);
+            Assert.True((bool)TestEnv.Get(Overlay(app), "capturing"));
+            Assert.False(app.HandleKey(Keys.Shift | Keys.ShiftKey, '\0'));
+            Assert.True(app.HandleKey(Keys.D7, '7'));
+            Assert.True(app.HandleKey(Keys.Shift | Keys.Oemplus, '*'));
+            Assert.True(app.HandleKey(Keys.X, 'x'));
+            Assert.True(app.HandleKey(Keys.Back, '\b'));
+            Assert.True(app.HandleKey(Keys.D6, '6'));
+            Assert.Equal(3, TestEnv.Get(Overlay(app), "captureChars"));
+            Assert.True(app.HandleKey(Keys.Control | Keys.Shift | Keys.Q, '\u0011'));
+            Assert.Equal("42\n7*6 = 42", Shown(app));
+            Assert.False(app.HandleKey(Keys.A, 'a'));
+            app.ExitThread();
+        }
+
+        [Fact]
+        public void EscapeOrEmptyInputSendsNothing()
+        {
+            TrayApp app = Start(new Settings());
+            app.OnHotkey(TrayApp.InputId);
+            app.HandleKey(Keys.A, 'a');
+            Assert.True(app.HandleKey(Keys.Escape, '\u001b'));
+            Assert.False((bool)TestEnv.Get(Overlay(app), "capturing"));
+            Assert.False(app.HandleKey(Keys.B, 'b'));
+            app.OnHotkey(TrayApp.InputId);
+            app.HandleKey(Keys.Space, ' ');
+            app.OnHotkey(TrayApp.MainId);
+            Assert.False((bool)TestEnv.Get(app, "busy"));
+            Assert.Equal("", TestEnv.Get(Overlay(app), "answerText"));
+            app.ExitThread();
+        }
+
+        [Fact]
+        public void LimitErrorShowsTheLimitState()
+        {
+            Settings settings = new Settings();
+            settings.ClaudePath = TestEnv.Script("{\"is_error\":true,\"result\":\"Usage limit reached\"}", 1);
+            TrayApp app = Start(settings);
+            app.OnHotkey(TrayApp.InputId);
+            app.HandleKey(Keys.D1, '1');
+            app.OnHotkey(TrayApp.MainId);
+            Assert.Equal("Dein Abo-Kontingent ist gerade aufgebraucht. Usage limit reached", Shown(app));
+            Assert.True((bool)TestEnv.Get(Overlay(app), "limitHit"));
+            Assert.Contains("Usage limit reached", File.ReadAllText(Path.Combine(Settings.DataDir, "protokoll.txt")));
+            app.ExitThread();
+        }
+
+        [Fact]
+        public void ModelListNeededLoadsAndStoresOpenModels()
+        {
+            Settings settings = new Settings();
+            settings.Engine = "opencode";
+            settings.OpenModel = "local/tutor";
+            TrayApp app = Start(settings);
+            OverlayForm overlay = Overlay(app);
+            ClickHit(overlay, "menu", 0);
+            Assert.True(TestEnv.Pump(() => (float)TestEnv.Get(overlay, "menuP") >= 1f, 5000));
+            ClickHit(overlay, "model", 1);
+            Assert.True(TestEnv.Pump(() => !(bool)TestEnv.Get(overlay, "loadingModels"), 60000));
+            Assert.Contains("local/notes", Saved().OpenModels.Split(','));
+            Assert.NotEqual("local/tutor", Saved().OpenModel);
+            app.ExitThread();
+        }
+
+        [Fact]
+        public void DepthAndPlaceReachTheSettingsFileAndTheNextStart()
+        {
+            TrayApp app = Start(new Settings());
+            OverlayForm overlay = Overlay(app);
+            ClickHit(overlay, "depth", 2);
+            Assert.Equal(2, Saved().Depth);
+            overlay.Location = new Point(100, 200);
+            TestEnv.Click(overlay, new Point(overlay.Width / 2, 5));
+            Assert.True(Saved().OverlayPlaced);
+            app.ExitThread();
+            TrayApp next = Start(Saved());
+            Assert.Equal(new Point(100, 200), Overlay(next).Location);
+            next.ExitThread();
         }
 
         [Fact]
