@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Windows.Forms;
 
 namespace Bulby
@@ -10,6 +11,9 @@ namespace Bulby
         {
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
+            // A failing call in a window (a Windows call under Mono, say) is logged; the program
+            // runs on.
+            Application.ThreadException += delegate(object sender, ThreadExceptionEventArgs e) { Log.Write("Fehler: " + e.Exception.Message); };
             bool firstStart;
             Settings settings = Settings.Load(out firstStart);
             // Written at once, so the next start is no longer the first one.

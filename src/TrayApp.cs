@@ -25,6 +25,7 @@ namespace Bulby
         private bool busy;
         private bool capturing;
         private readonly StringBuilder typed = new StringBuilder();
+        private SettingsForm settingsForm;
 
         public TrayApp(Settings settings)
         {
@@ -43,9 +44,11 @@ namespace Bulby
             }
             tray.Text = "Bulby";
             ContextMenuStrip menu = new ContextMenuStrip();
+            menu.Items.Add("Einstellungen", null, delegate { OpenSettings(); });
             menu.Items.Add("Neuerungen", null, delegate { new StartDialog(this.settings, false, false, true).Show(); });
             menu.Items.Add("Beenden", null, delegate { ExitThread(); });
             tray.ContextMenuStrip = menu;
+            tray.DoubleClick += delegate { OpenSettings(); };
             tray.Visible = true;
 
             hotkeys = new HotkeyWindow(this);
@@ -53,7 +56,26 @@ namespace Bulby
             overlay.ShowOnTop();
         }
 
-        public void RegisterHotkeys()
+        // One settings window at a time.
+        private void OpenSettings()
+        {
+            if (settingsForm == null || settingsForm.IsDisposed)
+            {
+                settingsForm = new SettingsForm(settings, ApplySettings);
+                settingsForm.Show();
+            }
+            settingsForm.Activate();
+        }
+
+        private void ApplySettings(Settings edited)
+        {
+            settings = edited;
+            settings.Save();
+            RegisterHotkeys();
+            overlay.Apply(settings);
+        }
+
+        private void RegisterHotkeys()
         {
             hotkeys.Register(MainId, settings.MainHotkey);
             hotkeys.Register(InputId, settings.InputHotkey);
@@ -222,6 +244,7 @@ namespace Bulby
         protected override void ExitThreadCore()
         {
             StopCapture();
+            if (settingsForm != null) settingsForm.Dispose();
             tray.Visible = false;
             tray.Dispose();
             overlay.Dispose();

@@ -26,10 +26,10 @@ namespace Bulby
             NotifyIcon tray = (NotifyIcon)TestEnv.Get(app, "tray");
             OverlayForm overlay = (OverlayForm)TestEnv.Get(app, "overlay");
             Assert.True(tray.Visible);
-            Assert.Equal(new[] { "Neuerungen", "Beenden" }, tray.ContextMenuStrip.Items.Cast<ToolStripItem>().Select(i => i.Text));
+            Assert.Equal(new[] { "Einstellungen", "Neuerungen", "Beenden" }, tray.ContextMenuStrip.Items.Cast<ToolStripItem>().Select(i => i.Text));
             Assert.True(overlay.Visible);
             Assert.Equal(OverlayForm.DefaultLocation(320), overlay.Location);
-            tray.ContextMenuStrip.Items[1].PerformClick();
+            tray.ContextMenuStrip.Items[2].PerformClick();
             Assert.True(ended);
             Assert.True(overlay.IsDisposed);
         }
