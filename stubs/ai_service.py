@@ -208,7 +208,8 @@ class Handler(BaseHTTPRequestHandler):
             elif message.get("role") == "user":
                 block_texts(message.get("content"), texts, images, [])
         answer = reply(system, texts, images, [])
-        text = answer[1] if answer[0] == "text" else "<<<Keine Aufgabe erkannt>>>"
+        # Tool calls are not spoken here: a page to fetch gets the rules' answer for that case.
+        text = answer[1] if answer[0] == "text" else "<<<Seite nicht erreichbar>>>"
         self.start_events()
         chunk = {"id": "chatcmpl-1", "object": "chat.completion.chunk", "created": int(time.time()),
                  "model": body.get("model", "")}

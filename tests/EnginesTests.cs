@@ -1,8 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using Xunit;
 
 namespace Bulby
@@ -61,6 +65,39 @@ namespace Bulby
                 Answer a = Engines.Solve(s, Png(200, 120), ".png", null, 1, 150);
                 Assert.Equal("Bild mit 200×120 Pixeln", a.Short);
                 Assert.False(File.Exists(Path.Combine(Settings.DataDir, "arbeit", "screenshot.png")));
+            }
+        }
+
+        [Fact]
+        public void UrlQuestionIsAnsweredFromTheFetchedPage()
+        {
+            // A local HTTPS page, its certificate handed to Claude Code.
+            string dir = Path.Combine(Path.GetTempPath(), "bulby-page-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "index.html"), "<html><head><title>Hauptstädte</title></head><body><p>Paris</p></body></html>");
+            Proc.Execute("/usr/bin/openssl", "req -x509 -newkey rsa:2048 -nodes -keyout key.pem -out cert.pem -days 1 -subj /CN=127.0.0.1 -addext subjectAltName=IP:127.0.0.1", dir, 30000, true);
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            string serve = "import http.server, ssl; s = http.server.HTTPServer(('127.0.0.1', " + port + "), http.server.SimpleHTTPRequestHandler); "
+                + "c = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER); c.load_cert_chain('cert.pem', 'key.pem'); s.socket = c.wrap_socket(s.socket, server_side=True); s.serve_forever()";
+            ProcessStartInfo info = new ProcessStartInfo("python3", "-c " + Proc.Quote(serve));
+            info.WorkingDirectory = dir;
+            info.UseShellExecute = false;
+            Environment.SetEnvironmentVariable("NODE_EXTRA_CA_CERTS", Path.Combine(dir, "cert.pem"));
+            using (Process server = Process.Start(info))
+            {
+                try
+                {
+                    Thread.Sleep(1000);
+                    Assert.Equal("Hauptstädte", Engines.Solve(Claude(), null, null, "Was steht auf https://127.0.0.1:" + port + "/ ?", 0, 150).Short);
+                    Assert.Equal("Seite nicht erreichbar", Engines.Solve(OpenCode(), null, null, "Was steht auf www.example.org?", 0, 150).Short);
+                }
+                finally
+                {
+                    server.Kill();
+                }
             }
         }
 

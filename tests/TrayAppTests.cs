@@ -1,8 +1,10 @@
 using System;
 using System.Collections;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -29,6 +31,10 @@ namespace Bulby
             Assert.Equal(new[] { "Einstellungen", "Neuerungen", "Beenden" }, tray.ContextMenuStrip.Items.Cast<ToolStripItem>().Select(i => i.Text));
             Assert.True(overlay.Visible);
             Assert.Equal(OverlayForm.DefaultLocation(320), overlay.Location);
+            tray.ContextMenuStrip.Items[1].PerformClick();
+            StartDialog news = Application.OpenForms.OfType<StartDialog>().Single();
+            Assert.Equal("Changelog", TestEnv.Get(news, "page").ToString());
+            news.Close();
             tray.ContextMenuStrip.Items[2].PerformClick();
             Assert.True(ended);
             Assert.True(overlay.IsDisposed);
@@ -116,6 +122,54 @@ namespace Bulby
             app.OnHotkey(TrayApp.MainId);
             Assert.False((bool)TestEnv.Get(app, "busy"));
             Assert.Equal("", TestEnv.Get(Overlay(app), "answerText"));
+            app.ExitThread();
+        }
+
+        [Fact]
+        public void ProgramStartsSavesTheFirstSettingsAndKeepsRunning()
+        {
+            using (Process program = Process.Start("mono", Proc.Quote(typeof(Program).Assembly.Location)))
+            {
+                try
+                {
+                    string file = Path.Combine(Settings.DataDir, "einstellungen.json");
+                    Assert.True(TestEnv.Pump(() => File.Exists(file), 30000));
+                    Thread.Sleep(2000);
+                    Assert.False(program.HasExited);
+                }
+                finally
+                {
+                    program.Kill();
+                }
+            }
+        }
+
+        [Fact]
+        public void SecondPressWhileAQuestionRunsIsIgnored()
+        {
+            string counter = Path.GetTempFileName();
+            Settings settings = new Settings();
+            settings.ClaudePath = TestEnv.Script("", 0);
+            File.WriteAllText(settings.ClaudePath, "#!/bin/sh\necho x >> " + counter + "\nsleep 1\necho '{\"is_error\":false,\"result\":\"<<<fertig>>>\"}'\n");
+            TrayApp app = Start(settings);
+            app.OnHotkey(TrayApp.MainId);
+            app.OnHotkey(TrayApp.MainId);
+            app.OnHotkey(TrayApp.InputId);
+            Assert.Equal("fertig", Shown(app));
+            Assert.Single(File.ReadAllLines(counter));
+            Assert.False((bool)TestEnv.Get(Overlay(app), "capturing"));
+            app.ExitThread();
+        }
+
+        [Fact]
+        public void CtrlVAddsTheClipboardText()
+        {
+            TrayApp app = Start(new Settings());
+            Clipboard.SetText("3+4");
+            app.OnHotkey(TrayApp.InputId);
+            Assert.True(app.HandleKey(Keys.Control | Keys.V, '\u0016'));
+            Assert.Equal(3, TestEnv.Get(Overlay(app), "captureChars"));
+            app.HandleKey(Keys.Escape, '\u001b');
             app.ExitThread();
         }
 
