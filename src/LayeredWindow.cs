@@ -69,36 +69,32 @@ namespace Bulby
             if (size.Width < 1 || size.Height < 1) return;
             Point location = DesiredLocation(size);
             Bitmap bitmap = new Bitmap(size.Width, size.Height, PixelFormat.Format32bppArgb);
-            using (Graphics g = Graphics.FromImage(bitmap))
             using (GraphicsPath shape = Glass.Round(new RectangleF(0, 0, size.Width, size.Height), CornerRadius))
             {
-                g.SmoothingMode = SmoothingMode.AntiAlias;
-                g.Clear(Color.Transparent);
-                g.SetClip(shape);
-                Render(g, size);
-            }
-            if (Layered)
-            {
-                try
+                using (Graphics g = Graphics.FromImage(bitmap))
                 {
-                    Present(bitmap, location);
-                    bitmap.Dispose();
-                    return;
+                    g.SmoothingMode = SmoothingMode.AntiAlias;
+                    g.Clear(Color.Transparent);
+                    g.SetClip(shape);
+                    Render(g, size);
                 }
-                catch (Exception ex)
+                if (Layered)
                 {
-                    Log.Write("Fenster nicht gezeichnet: " + ex.Message);
+                    try
+                    {
+                        Present(bitmap, location);
+                        bitmap.Dispose();
+                        return;
+                    }
+                    catch (Exception ex)
+                    {
+                        Log.Write("Fenster nicht gezeichnet: " + ex.Message);
+                    }
                 }
+                if (Region == null || Size != size) Region = new Region(shape);
             }
             if (frame != null) frame.Dispose();
             frame = bitmap;
-            if (Region == null || Size != size)
-            {
-                using (GraphicsPath shape = Glass.Round(new RectangleF(0, 0, size.Width, size.Height), CornerRadius))
-                {
-                    Region = new Region(shape);
-                }
-            }
             Bounds = new Rectangle(location, size);
             Invalidate();
         }

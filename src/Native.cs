@@ -14,7 +14,7 @@ namespace Bulby
         public const int WM_SYSKEYDOWN = 0x104;
         public const int WH_KEYBOARD_LL = 13;
         public const uint MOD_ALT = 1, MOD_CONTROL = 2, MOD_SHIFT = 4, MOD_NOREPEAT = 0x4000;
-        public const int WS_EX_TOPMOST = 0x8, WS_EX_TRANSPARENT = 0x20, WS_EX_LAYERED = 0x80000, WS_EX_NOACTIVATE = 0x8000000;
+        public const int WS_EX_TRANSPARENT = 0x20, WS_EX_LAYERED = 0x80000, WS_EX_NOACTIVATE = 0x8000000;
         public const int ULW_ALPHA = 2;
 
         public delegate IntPtr HookProc(int code, IntPtr wParam, IntPtr lParam);

@@ -175,8 +175,7 @@ namespace Bulby
         public void ClaudeRetriesWithBaseOptionsWhenTheFirstCallIsRefused()
         {
             Settings s = Claude();
-            s.ClaudePath = TestEnv.Script("", 0);
-            File.WriteAllText(s.ClaudePath, "#!/bin/sh\ncase \"$*\" in *--safe-mode*) echo 'unknown option --safe-mode' >&2; exit 2;; esac\necho '{\"type\":\"result\",\"is_error\":false,\"result\":\"<<<zweiter Versuch>>>\"}'\n");
+            s.ClaudePath = TestEnv.Tool("case \"$*\" in *--safe-mode*) echo 'unknown option --safe-mode' >&2; exit 2;; esac\necho '{\"type\":\"result\",\"is_error\":false,\"result\":\"<<<zweiter Versuch>>>\"}'\n");
             Assert.Equal("zweiter Versuch", Engines.Ping(s));
         }
     }

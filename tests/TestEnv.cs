@@ -65,13 +65,19 @@ namespace Bulby
             Call(control, "OnKeyDown", new KeyEventArgs(key));
         }
 
-        // A fake tool: a shell script that prints the text and exits with the code.
-        public static string Script(string text, int exitCode)
+        // A fake tool: a shell script with this body.
+        public static string Tool(string body)
         {
             string path = Path.Combine(Path.GetTempPath(), "bulby-tool-" + Guid.NewGuid().ToString("N") + ".sh");
-            File.WriteAllText(path, "#!/bin/sh\ncat <<'END'\n" + text + "\nEND\nexit " + exitCode + "\n");
+            File.WriteAllText(path, "#!/bin/sh\n" + body);
             System.Diagnostics.Process.Start("chmod", "+x " + path).WaitForExit();
             return path;
+        }
+
+        // A fake tool that prints the text and exits with the code.
+        public static string Script(string text, int exitCode)
+        {
+            return Tool("cat <<'END'\n" + text + "\nEND\nexit " + exitCode + "\n");
         }
     }
 }

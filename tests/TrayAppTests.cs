@@ -149,8 +149,7 @@ namespace Bulby
         {
             string counter = Path.GetTempFileName();
             Settings settings = new Settings();
-            settings.ClaudePath = TestEnv.Script("", 0);
-            File.WriteAllText(settings.ClaudePath, "#!/bin/sh\necho x >> " + counter + "\nsleep 1\necho '{\"is_error\":false,\"result\":\"<<<fertig>>>\"}'\n");
+            settings.ClaudePath = TestEnv.Tool("echo x >> " + counter + "\nsleep 1\necho '{\"is_error\":false,\"result\":\"<<<fertig>>>\"}'\n");
             TrayApp app = Start(settings);
             app.OnHotkey(TrayApp.MainId);
             app.OnHotkey(TrayApp.MainId);
