@@ -19,8 +19,8 @@ namespace Bulby
             // Written at once, so the next start is no longer the first one.
             if (firstStart) settings.Save();
             TrayApp app = new TrayApp(settings);
-            SplashForm.ShowBriefly();
             new StartDialog(settings, firstStart, !firstStart, false).Show();
+            SplashForm.ShowBriefly();
             Application.Run(app);
         }
     }
