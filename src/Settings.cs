@@ -78,7 +78,7 @@ namespace Bulby
         // "#RRGGBB" or a colour name; anything else, a see-through colour too, gives the fallback.
         public static Color ParseColor(string text, Color fallback)
         {
-            if (string.IsNullOrEmpty(text) || text.Trim().Length == 0) return fallback;
+            if (string.IsNullOrWhiteSpace(text)) return fallback;
             try
             {
                 Color color = ColorTranslator.FromHtml(text.Trim());
