@@ -55,7 +55,8 @@ namespace Bulby
             if (firstStart) return new Settings();
             try
             {
-                return new JavaScriptSerializer().Deserialize<Settings>(File.ReadAllText(FilePath, Encoding.UTF8));
+                // An empty file deserializes to null: defaults then, too.
+                return new JavaScriptSerializer().Deserialize<Settings>(File.ReadAllText(FilePath, Encoding.UTF8)) ?? new Settings();
             }
             catch (Exception ex)
             {

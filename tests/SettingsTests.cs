@@ -54,6 +54,9 @@ namespace Bulby
             bool firstStart;
             Assert.Equal(320, Settings.Load(out firstStart).OverlayWidth);
             Assert.False(firstStart);
+            // An empty file, as an interrupted save leaves it.
+            File.WriteAllText(Path.Combine(Settings.DataDir, "einstellungen.json"), "");
+            Assert.Equal(320, Settings.Load(out firstStart).OverlayWidth);
         }
 
         [Fact]
