@@ -35,7 +35,7 @@ namespace Bulby
         /// <summary>
         /// 45 % of 255 = 114.75, rounded to 115. Apply overwrites this.
         /// </summary>
-        private int tintAlpha = unchecked((int)Math.Round(255.0 * 0.45));
+        private int tintAlpha = (int)Math.Round(255.0 * 0.45);
         private Color textColor = Glass.Ink;
         private float fontPoints;
         private int fixedWidth = 320;
@@ -152,7 +152,7 @@ namespace Bulby
             textColor = Settings.ParseColor(s.OverlayFore, Glass.Ink);
             // Opacity percent is clamped to 5–100 %. 45 gives 115, and 0 gives 13 so the window
             // never becomes fully invisible.
-            tintAlpha = unchecked((int)Math.Round(255.0 * Math.Max(0.05, Math.Min(1.0, s.OverlayOpacity / 100.0))));
+            tintAlpha = (int)Math.Round(255.0 * Math.Max(0.05, Math.Min(1.0, s.OverlayOpacity / 100.0)));
             fixedWidth = Math.Max(MinOverlayWidth, Math.Min(MaxOverlayWidth, s.OverlayWidth));
             // The text font is rebuilt only when the size differs by more than 0.01 pt. The old
             // one is disposed first.
@@ -251,8 +251,7 @@ namespace Bulby
         {
             if (capturing)
             {
-                return "Blind-Eingabe läuft · " + captureChars + (captureChars == 1 ? " Zeichen" : " Zeichen")
-                    + " · Esc bricht ab";
+                return "Blind-Eingabe läuft · " + captureChars + " Zeichen · Esc bricht ab";
             }
             return answerText;
         }
@@ -615,10 +614,9 @@ namespace Bulby
                 pen.StartCap = LineCap.Round;
                 pen.EndCap = LineCap.Round;
                 float x = plate.X + radius * 0.45f;
-                float cc = c.Y;
-                g.DrawLine(pen, x, cc - radius * 0.35f, x + radius * 0.4f, cc);
-                g.DrawLine(pen, x + radius * 0.4f, cc, x, cc + radius * 0.35f);
-                g.DrawLine(pen, x + radius * 0.65f, cc + radius * 0.4f, x + radius * 1.3f, cc + radius * 0.4f);
+                g.DrawLine(pen, x, c.Y - radius * 0.35f, x + radius * 0.4f, c.Y);
+                g.DrawLine(pen, x + radius * 0.4f, c.Y, x, c.Y + radius * 0.35f);
+                g.DrawLine(pen, x + radius * 0.65f, c.Y + radius * 0.4f, x + radius * 1.3f, c.Y + radius * 0.4f);
             }
         }
 
