@@ -488,13 +488,13 @@ namespace Bulby
                     g.DrawPath(frame, path);
                 }
             }
-            RectangleF left = new RectangleF(modelRect.X, modelRect.Y, modelRect.Width / 2f, chipH);
-            RectangleF right2 = new RectangleF(modelRect.X + modelRect.Width / 2f, modelRect.Y, modelRect.Width / 2f, chipH);
+            RectangleF leftHalf = new RectangleF(modelRect.X, modelRect.Y, modelRect.Width / 2f, chipH);
+            RectangleF rightHalf = new RectangleF(modelRect.X + modelRect.Width / 2f, modelRect.Y, modelRect.Width / 2f, chipH);
             // Keys are Name plus Value, so the left arrow area (value -1) is "model-1" and the
             // right one is "model1".
             if (hoverKey == "model-1" || hoverKey == "model1")
             {
-                RectangleF hovered = hoverKey == "model-1" ? left : right2;
+                RectangleF hovered = hoverKey == "model-1" ? leftHalf : rightHalf;
                 using (GraphicsPath path = Glass.Round(hovered, 0f))
                 using (SolidBrush box = new SolidBrush(Color.FromArgb((int)(12 * eased), 0, 0, 0)))
                 {
@@ -514,8 +514,8 @@ namespace Bulby
             }
             if (full)
             {
-                hits.Add(new Hit(left, "model", -1));
-                hits.Add(new Hit(right2, "model", 1));
+                hits.Add(new Hit(leftHalf, "model", -1));
+                hits.Add(new Hit(rightHalf, "model", 1));
             }
 
             y += RowH;

@@ -131,10 +131,10 @@ namespace Bulby
             // empty. Save/Restore keeps the clip from applying to the glass pane drawn afterwards.
             using (GraphicsPath clip = Glass.Round(pane, CornerRadius))
             {
-                GraphicsState q = g.Save();
+                GraphicsState state = g.Save();
                 g.SetClip(clip, CombineMode.Intersect);
                 backdrop.Draw(g, Location, new Rectangle(0, 0, size.Width, size.Height), Color.FromArgb(235, 238, 245));
-                g.Restore(q);
+                g.Restore(state);
             }
             Glass.Pane(g, pane, CornerRadius, Color.White, 150, 1.4f * S);
 
@@ -213,10 +213,10 @@ namespace Bulby
             Glass.Pane(g, stage, 16f * S, Color.White, A(95), 1.1f * S);
             // Clips illustrations to the stage so shapes such as the flash rays or the update arc
             // cannot draw outside its rounded frame.
-            GraphicsState gq = g.Save();
+            GraphicsState state = g.Save();
             g.SetClip(stage);
             DrawIllustration(g, stage, step);
-            g.Restore(gq);
+            g.Restore(state);
 
             string[] t = StepTexts(step);
 
