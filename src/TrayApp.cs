@@ -133,10 +133,10 @@ namespace Bulby
                 // The swallowed keys never reach this thread's key state, so it is built here.
                 byte[] state = new byte[256];
                 Keys modifiers = Keys.None;
-                if (Native.GetAsyncKeyState(0x10) < 0) { modifiers |= Keys.Shift; state[0x10] = 0x80; }
-                if (Native.GetAsyncKeyState(0x11) < 0) { modifiers |= Keys.Control; state[0x11] = 0x80; }
-                if (Native.GetAsyncKeyState(0x12) < 0) { modifiers |= Keys.Alt; state[0x12] = 0x80; }
-                state[0x14] = (byte)(Native.GetKeyState(0x14) & 1);
+                if (Native.GetAsyncKeyState((int)Keys.ShiftKey) < 0) { modifiers |= Keys.Shift; state[(int)Keys.ShiftKey] = 0x80; }
+                if (Native.GetAsyncKeyState((int)Keys.ControlKey) < 0) { modifiers |= Keys.Control; state[(int)Keys.ControlKey] = 0x80; }
+                if (Native.GetAsyncKeyState((int)Keys.Menu) < 0) { modifiers |= Keys.Alt; state[(int)Keys.Menu] = 0x80; }
+                state[(int)Keys.CapsLock] = (byte)(Native.GetKeyState((int)Keys.CapsLock) & 1);
                 StringBuilder text = new StringBuilder(8);
                 char c = Native.ToUnicode((uint)k.vkCode, (uint)k.scanCode, state, text, text.Capacity, 0) == 1 ? text[0] : '\0';
                 if (HandleKey((Keys)k.vkCode | modifiers, c)) return new IntPtr(1);
